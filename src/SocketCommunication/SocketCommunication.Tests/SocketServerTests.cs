@@ -21,7 +21,9 @@ namespace SocketCommunication.Tests
         public void Open_listens_and_keys_many_clients_by_number()
         {
             var server = new SocketServer(Net.Name("open"), port);
+            Assert.False(server.isOpen);
             Assert.True(server.Open());
+            Assert.True(server.isOpen);
             Net.Connected(server, "a");
             Net.Connected(server, "b");
             Assert.Equal(2, server.clientcnt);
@@ -138,6 +140,7 @@ namespace SocketCommunication.Tests
             using var raw = RawClient(port);
             Assert.True(Net.WaitFor(() => server.clientcnt == 1));
             server.Close();
+            Assert.False(server.isOpen);
             raw.ReceiveTimeout = Net.Timeout;
             Assert.Equal(0, raw.Receive(new byte[1]));
             Assert.Throws<SocketException>(() => RawClient(port));

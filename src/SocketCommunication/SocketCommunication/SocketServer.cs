@@ -17,7 +17,7 @@ namespace SocketCommunication
         public int Port { get; private set; } //서버들어가는 문 번호
         public readonly string Name;
         private Socket sock;
-        public bool isOpen { get { return sock != null && sock.Connected; } }
+        public bool isOpen { get { return sock != null && sock.IsBound; } }
 
         public SocketServer(string Name, int Port)
         {
@@ -84,6 +84,7 @@ namespace SocketCommunication
             foreach (var clientsocket in clients.Values)
                 clientsocket.Shutdown(SocketShutdown.Both);
             sock.Close();
+            sock = null;
         }
 
         public bool Add_received_event(ReceivedEvent Received_event)
