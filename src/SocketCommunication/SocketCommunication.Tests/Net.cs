@@ -47,6 +47,14 @@ namespace SocketCommunication.Tests
             return client;
         }
 
+        // 상대가 연결을 닫았거나(0 바이트) 끊었음
+        public static bool Ended(Socket socket)
+        {
+            socket.ReceiveTimeout = Timeout;
+            try { return socket.Receive(new byte[1]) == 0; }
+            catch (SocketException ex) { return ex.SocketErrorCode == SocketError.ConnectionReset; }
+        }
+
         // Add_received_event에 준 핸들러가 받은 문자열들
         public static BlockingCollection<string> Received(Func<ReceivedEvent, bool> add_received_event)
         {

@@ -55,11 +55,10 @@ namespace SocketCommunication.Tests
         {
             string name = Net.Name("disconnect");
             var client = Net.Connected(server, name);
+            var accepted = server.clients["0"];
             client.Disconnect();
             Assert.False(client.isConnected);
-            var accepted = server.clients["0"];
-            accepted.ReceiveTimeout = Net.Timeout;
-            Assert.Equal(0, accepted.Receive(new byte[1])); // 서버 쪽에서 연결 끝을 봄
+            Assert.True(Net.Ended(accepted)); // 서버 쪽에서 연결 끝을 봄
             client.Disconnect();
             Assert.True(Net.ClientLogged($"{name}\tDisconnect\tsocket is already disconnected"));
             server.Close();

@@ -141,8 +141,7 @@ namespace SocketCommunication.Tests
             Assert.True(Net.WaitFor(() => server.clientcnt == 1));
             server.Close();
             Assert.False(server.isOpen);
-            raw.ReceiveTimeout = Net.Timeout;
-            Assert.Equal(0, raw.Receive(new byte[1]));
+            Assert.True(Net.Ended(raw));
             Assert.Throws<SocketException>(() => RawClient(port));
         }
     }
