@@ -13,9 +13,7 @@ namespace SocketCommunication.Tests
         public void Connect_connects_and_a_second_Connect_is_logged()
         {
             string name = Net.Name("connect");
-            var client = new SocketClient(IPAddress.Loopback, server.Port, name);
-            Assert.True(client.Connect());
-            Assert.True(Net.WaitFor(() => client.isConnected && server.clientcnt == 1));
+            var client = Net.Connected(server, name);
             Assert.False(client.Connect());
             Assert.True(Net.ClientLogged($"{name}\tConnect\tsocket is already connected."));
             server.Close();
