@@ -28,6 +28,9 @@ namespace SocketCommunication.Tests
             Assert.Equal("text", Net.Next(got));
             Assert.True(client.SendData(Encoding.ASCII.GetBytes("bytes")));
             Assert.Equal("bytes", Net.Next(got));
+            string korean = new string('가', 100); // 256 바이트 버퍼에서 한 글자가 나뉨
+            Assert.True(client.SendData(korean));
+            Assert.Equal(korean, Net.Next(got) + Net.Next(got));
 
             string name = Net.Name("idle");
             var idle = new SocketClient(IPAddress.Loopback, server.Port, name);
@@ -40,12 +43,15 @@ namespace SocketCommunication.Tests
         [Fact]
         public void Received_data_raises_the_handler_for_each_message()
         {
-            var got = Net.Received(Net.Connected(server, "recv").Add_received_event);
+            var client = Net.Connected(server, "recv");
+            var got = Net.Received(client.Add_received_event);
             Assert.True(server.SendData("0", "one"));
             Assert.Equal("one", Net.Next(got));
-            Assert.True(server.SendData("0", "two"));
-            Assert.Equal("two", Net.Next(got));
+            string korean = new string('가', 100); // 256 바이트 버퍼에서 한 글자가 나뉨
+            Assert.True(server.SendData("0", korean));
+            Assert.Equal(korean, Net.Next(got) + Net.Next(got));
             server.Close();
+            Assert.True(Net.WaitFor(() => !client.isConnected)); // 서버가 닫으면 연결도 끝남
         }
 
         [Fact]
@@ -53,10 +59,9 @@ namespace SocketCommunication.Tests
         {
             string name = Net.Name("disconnect");
             var client = Net.Connected(server, name);
-            var accepted = server.clients["0"];
             client.Disconnect();
             Assert.False(client.isConnected);
-            Assert.True(Net.Ended(accepted)); // 서버 쪽에서 연결 끝을 봄
+            Assert.True(Net.WaitFor(() => server.clientcnt == 0)); // 서버 쪽에서 연결 끝을 보고 잊음
             client.Disconnect();
             Assert.True(Net.ClientLogged($"{name}\tDisconnect\tsocket is already disconnected"));
             server.Close();

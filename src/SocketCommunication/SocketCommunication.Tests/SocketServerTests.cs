@@ -120,7 +120,7 @@ namespace SocketCommunication.Tests
         }
 
         [Fact]
-        public void A_reset_client_is_forgotten_and_logged()
+        public void A_reset_or_closed_client_is_forgotten()
         {
             string name = Net.Name("reset");
             var server = Net.Opened(name, port);
@@ -130,6 +130,12 @@ namespace SocketCommunication.Tests
             raw.Close();
             Assert.True(Net.WaitFor(() => server.clientcnt == 0));
             Assert.True(Net.ServerLogged($"{name}\tReceiveCallBack\t"));
+
+            using var closing = RawClient(port);
+            Assert.True(Net.WaitFor(() => server.clientcnt == 1));
+            closing.Shutdown(SocketShutdown.Send); // 정상 종료: 서버는 0 바이트를 받음
+            Assert.True(Net.WaitFor(() => server.clientcnt == 0));
+            Assert.True(Net.Ended(closing)); // 서버도 소켓을 닫음
             server.Close();
         }
 

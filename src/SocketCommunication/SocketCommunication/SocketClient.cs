@@ -139,11 +139,16 @@ namespace SocketCommunication
                 int bytesRead = so.workSocket.EndReceive(ar);
                 if (bytesRead > 0)
                 {
-                    so.Received_data.Append(Encoding.ASCII.GetString(so.buffer, 0, bytesRead));
+                    char[] chars = new char[so.decoder.GetCharCount(so.buffer, 0, bytesRead)];
+                    so.decoder.GetChars(so.buffer, 0, bytesRead, chars, 0);
+                    so.Received_data.Append(chars);
                     RecevedHandler.OnReceived(so);
                     StateObject newso = new StateObject(so.workSocket); //오류가 날수도있기 때문에 so 자체는 오류가 나면 지우고 newso를 만들어서 다시 사용 
+                    newso.decoder = so.decoder;
                     so.workSocket.BeginReceive(newso.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(RecieveCallback), newso);
                 }
+                else // 서버가 연결을 닫음
+                    so.workSocket.Close();
             }
             catch (Exception ex)
             {

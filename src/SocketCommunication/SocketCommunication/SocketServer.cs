@@ -81,8 +81,9 @@ namespace SocketCommunication
 
         public void Close()
         {
-            foreach (var clientsocket in clients.Values)
-                clientsocket.Shutdown(SocketShutdown.Both);
+            lock (clients)
+                foreach (var clientsocket in clients.Values)
+                    clientsocket.Shutdown(SocketShutdown.Both);
             sock.Close();
             sock = null;
         }
@@ -106,13 +107,16 @@ namespace SocketCommunication
             bool rtnvalue;
             try
             {
-                if (clients.ContainsKey(clientname))
-                    throw new Exception("This key is already exist.");
-                if (!clients.ContainsValue(client))
-                    throw new Exception("The value does not exist.");
+                lock (clients)
+                {
+                    if (clients.ContainsKey(clientname))
+                        throw new Exception("This key is already exist.");
+                    if (!clients.ContainsValue(client))
+                        throw new Exception("The value does not exist.");
 
-                clients.Remove(clients.FirstOrDefault(x => x.Value == client).Key);
-                clients.Add(clientname, client);
+                    clients.Remove(clients.FirstOrDefault(x => x.Value == client).Key);
+                    clients.Add(clientname, client);
+                }
                 rtnvalue = true;
             }
             catch (Exception ex)
@@ -149,18 +153,22 @@ namespace SocketCommunication
             {
                 Socket s = (Socket)ar.AsyncState;
                 Socket new_client = s.EndAccept(ar);
-                int clientid = clientcnt;
-                while (clients.ContainsKey(clientid.ToString()))
-                    clientid++;
-                clients.Add($"{clientid.ToString()}", new_client);// 새로들어온 얘를 받아서 저장까지 함
+                lock (clients)
+                {
+                    int clientid = clientcnt;
+                    while (clients.ContainsKey(clientid.ToString()))
+                        clientid++;
+                    clients.Add($"{clientid.ToString()}", new_client);// 새로들어온 얘를 받아서 저장까지 함
+                }
                 StateObject so = new StateObject(new_client); // 이미 받아온것을 다른곳에 저장
                 new_client.BeginReceive(so.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallBack), so); //받아온socket을 들만한 게 필요함 -> so 다른스레드에 보냄
-                StartAccept(); //여러클라이언트가 접속할 수 있도록 한번 더 호출
             }
             catch (Exception ex)
             {
                 WriteExceptionLog(System.Reflection.MethodInfo.GetCurrentMethod().Name, ex);
             }
+            if (ar.AsyncState == sock) // 닫힌 서버는 다시 받지 않음
+                StartAccept(); //여러클라이언트가 접속할 수 있도록 한번 더 호출
         }
 
         public void ReceiveCallBack(IAsyncResult ar) // TCIP가 응답을 할 수 있어야하기 때문에 Request가 아니고 CallBack
@@ -171,16 +179,28 @@ namespace SocketCommunication
                 int bytesRead = so.workSocket.EndReceive(ar);
                 if (bytesRead > 0)
                 {
-                    so.Received_data.Append(Encoding.Default.GetString(so.buffer, 0, bytesRead));
+                    char[] chars = new char[so.decoder.GetCharCount(so.buffer, 0, bytesRead)];
+                    so.decoder.GetChars(so.buffer, 0, bytesRead, chars, 0);
+                    so.Received_data.Append(chars);
                     RecevedHandler.OnReceived(so);
                     StateObject newso = new StateObject(so.workSocket);
+                    newso.decoder = so.decoder;
                     so.workSocket.BeginReceive(newso.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallBack), newso);
+                }
+                else // 클라이언트가 연결을 닫음
+                {
+                    lock (clients)
+                        clients.Remove(clients.FirstOrDefault(x => x.Value == so.workSocket).Key);
+                    so.workSocket.Close();
                 }
             }
             catch (Exception ex)
             {
-                string[] keys = getKeys();
-                clients.Remove(clients.FirstOrDefault(x => x.Value == so.workSocket).Key);
+                lock (clients)
+                {
+                    string[] keys = getKeys();
+                    clients.Remove(clients.FirstOrDefault(x => x.Value == so.workSocket).Key);
+                }
                 WriteExceptionLog(System.Reflection.MethodInfo.GetCurrentMethod().Name, ex);
             }
         }
@@ -199,11 +219,14 @@ namespace SocketCommunication
         {
             try
             {
-                if (!clients.ContainsKey(clientname)) throw new Exception($"client name ({clientname}) is not exist.");
+                lock (clients)
+                {
+                    if (!clients.ContainsKey(clientname)) throw new Exception($"client name ({clientname}) is not exist.");
 
-                byte[] buffer = System.Text.Encoding.Default.GetBytes(command);
-                clients[clientname].BeginSend(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(SendCallback), clients[clientname]);
-                return true;
+                    byte[] buffer = System.Text.Encoding.Default.GetBytes(command);
+                    clients[clientname].BeginSend(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(SendCallback), clients[clientname]);
+                    return true;
+                }
             }
             catch (Exception ex)
             {
@@ -216,15 +239,16 @@ namespace SocketCommunication
         {
             try
             {
-                foreach (var storedsocket in clients.Values)
-                {
-                    if (storedsocket == clientsocket)
+                lock (clients)
+                    foreach (var storedsocket in clients.Values)
                     {
-                        byte[] buffer = System.Text.Encoding.Default.GetBytes(command);
-                        storedsocket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(SendCallback), storedsocket);
-                        return true;
+                        if (storedsocket == clientsocket)
+                        {
+                            byte[] buffer = System.Text.Encoding.Default.GetBytes(command);
+                            storedsocket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(SendCallback), storedsocket);
+                            return true;
+                        }
                     }
-                }
                 throw new Exception("No matching sockets found.");
             }
             catch (Exception ex)
@@ -252,10 +276,11 @@ namespace SocketCommunication
             try
             {
                 byte[] buffer = System.Text.Encoding.Default.GetBytes(data);
-                foreach (KeyValuePair<string, Socket> client in clients)
-                {
-                    client.Value.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(SendCallback), client.Value);
-                }
+                lock (clients)
+                    foreach (KeyValuePair<string, Socket> client in clients)
+                    {
+                        client.Value.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(SendCallback), client.Value);
+                    }
                 return true;
             }
             catch (Exception ex)
