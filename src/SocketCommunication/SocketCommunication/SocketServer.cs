@@ -263,7 +263,7 @@ namespace SocketCommunication
             try
             {
                 Socket s = (Socket)ar.AsyncState;
-                int brsd = s.EndSend(ar);
+                s.EndSend(ar);
             }
             catch (Exception ex)
             {
