@@ -197,22 +197,9 @@ namespace SocketCommunication
             catch (Exception ex)
             {
                 lock (clients)
-                {
-                    string[] keys = getKeys();
                     clients.Remove(clients.FirstOrDefault(x => x.Value == so.workSocket).Key);
-                }
                 WriteExceptionLog(System.Reflection.MethodInfo.GetCurrentMethod().Name, ex);
             }
-        }
-
-        private string[] getKeys()
-        {
-            List<string> keyTmp = new List<string>();
-            foreach (string key in clients.Keys)
-            {
-                keyTmp.Add(key);
-            }
-            return keyTmp.ToArray();
         }
 
         public bool SendData(string clientname, string command)
