@@ -158,7 +158,7 @@ namespace SocketCommunication
                     int clientid = clientcnt;
                     while (clients.ContainsKey(clientid.ToString()))
                         clientid++;
-                    clients.Add($"{clientid.ToString()}", new_client);// 새로들어온 얘를 받아서 저장까지 함
+                    clients.Add(clientid.ToString(), new_client);// 새로들어온 얘를 받아서 저장까지 함
                 }
                 StateObject so = new StateObject(new_client); // 이미 받아온것을 다른곳에 저장
                 new_client.BeginReceive(so.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallBack), so); //받아온socket을 들만한 게 필요함 -> so 다른스레드에 보냄
