@@ -30,7 +30,6 @@ namespace SocketCommunication
         {
             log4net.Repository.Hierarchy.Hierarchy Client_exceptionhierarchy = (log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository();
             log4net.Appender.RollingFileAppender clientRollingAppender = new log4net.Appender.RollingFileAppender();
-            log4net.Layout.PatternLayout Client_exceptionlayout = new log4net.Layout.PatternLayout();
 
             Client_exceptionhierarchy.Configured = true;
 
@@ -45,7 +44,7 @@ namespace SocketCommunication
             clientRollingAppender.StaticLogFileName = false;
             clientRollingAppender.Encoding = System.Text.Encoding.UTF8;
             clientRollingAppender.PreserveLogFileNameExtension = true;
-            Client_exceptionlayout = new log4net.Layout.PatternLayout("%d{yyyy/MM/dd HH:mm:ss.fff} %m%n");
+            log4net.Layout.PatternLayout Client_exceptionlayout = new log4net.Layout.PatternLayout("%d{yyyy/MM/dd HH:mm:ss.fff} %m%n");
             Client_exceptionlayout.ActivateOptions();
             clientRollingAppender.Layout = Client_exceptionlayout;
             clientRollingAppender.ActivateOptions();

@@ -32,7 +32,6 @@ namespace SocketCommunication
         {
             log4net.Repository.Hierarchy.Hierarchy Server_exceptionhierarchy = (log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository();
             log4net.Appender.RollingFileAppender ServerRollingAppender = new log4net.Appender.RollingFileAppender();
-            log4net.Layout.PatternLayout Server_exceptionlayout = new log4net.Layout.PatternLayout();
 
             Server_exceptionhierarchy.Configured = true;
 
@@ -47,7 +46,7 @@ namespace SocketCommunication
             ServerRollingAppender.StaticLogFileName = false;
             ServerRollingAppender.Encoding = System.Text.Encoding.UTF8;
             ServerRollingAppender.PreserveLogFileNameExtension = true;
-            Server_exceptionlayout = new log4net.Layout.PatternLayout("%d{yyyy/MM/dd HH:mm:ss.fff} %m%n");
+            log4net.Layout.PatternLayout Server_exceptionlayout = new log4net.Layout.PatternLayout("%d{yyyy/MM/dd HH:mm:ss.fff} %m%n");
             Server_exceptionlayout.ActivateOptions();
             ServerRollingAppender.Layout = Server_exceptionlayout;
             ServerRollingAppender.ActivateOptions();
